@@ -1,0 +1,31 @@
+using System.Net.Http;
+using Newtonsoft.Json;
+using Autodesk.Revit.UI;
+using Autodesk.Revit.DB;
+using System.Xaml;
+using System.Windows;
+using System.Collections.Generic;
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.UI.Selection;
+using Autodesk.Revit.DB.Structure;
+using System.Windows.Controls;
+using System.Windows.Markup;
+
+namespace RevitUniClassWizard
+{
+    /// <summary>
+    /// Request body posted to the classification service; property names are the JSON keys sent.
+    /// </summary>
+    public class RevitFamilyData
+    {
+        public string family_name { get; set; }
+        public string family_type { get; set; }
+        public string description { get; set; }
+        public string category { get; set; }
+        /// <summary>
+        /// Never set by the shown extraction code, so it is sent as null.
+        /// </summary>
+        public string type_comments { get; set; }
+        public Dictionary<string, string> parameters { get; set; }
+    }
+} 
