@@ -8,6 +8,7 @@ namespace RevitUniClassWizard
         Debug = 0,
         Info = 1,
         Warning = 2,
-        Error = 3
+        Error = 3,
+        Success = 4
     }
 }

@@ -2,14 +2,6 @@ using System.Windows;
 
 namespace RevitUniClassWizard
 {
-    public enum LogLevel
-    {
-        Info,
-        Warning,
-        Error,
-        Success
-    }
-    
     public class LogWindow
     {
         private static LogWindow _instance;
