@@ -33,8 +33,6 @@ namespace RevitUniClassWizard
             if (_element == null)
             {
                 LogWindow.Instance.Log("System family detected - parameter creation disabled", LogLevel.Info);
-                // The window declares no element named ApplyButton, so FindName returns null and
-                // this block does nothing.
                 var button = this.FindName("ApplyButton") as Button;
                 if (button != null)
                 {
@@ -345,7 +343,7 @@ namespace RevitUniClassWizard
                 if (match == null) return;
 
                 // Modern WPF ListView traversal
-                var contentPresenter = button.Parent as ContentPresenter;
+                var contentPresenter = VisualTreeHelper.GetParent(button) as ContentPresenter;
                 if (contentPresenter == null) return;
 
                 var listViewItem = FindAncestor<ListViewItem>(contentPresenter);
