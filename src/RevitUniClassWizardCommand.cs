@@ -266,9 +266,11 @@ namespace RevitUniClassWizard
 
         private async Task<RevitMatchResponse> GetUniClassMatches(RevitFamilyData familyData)
         {
+            // UNICLASS_CLASSIFIER_URL, read at each request, points the command at another service.
+            var apiBaseUrl = Environment.GetEnvironmentVariable("UNICLASS_CLASSIFIER_URL") ?? API_BASE_URL;
             try
             {
-                LogWindow.Instance.Log($"Preparing API request to {API_BASE_URL}", LogLevel.Info);
+                LogWindow.Instance.Log($"Preparing API request to {apiBaseUrl}", LogLevel.Info);
 
                 var json = JsonConvert.SerializeObject(familyData);
                 // The full request body, including parameter values, is written to the log window.
@@ -277,7 +279,7 @@ namespace RevitUniClassWizard
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
                 LogWindow.Instance.Log("Sending request...", LogLevel.Info);
 
-                var response = await client.PostAsync(API_BASE_URL + "/revit/revit-match", content);
+                var response = await client.PostAsync(apiBaseUrl + "/revit/revit-match", content);
 
                 if (!response.IsSuccessStatusCode)
                 {

@@ -9,7 +9,8 @@ namespace RevitUniClassWizard
     public class UniClassApiClient
     {
         private readonly HttpClient _httpClient;
-        private readonly string _apiBaseUrl = "https://matching-service.example/api";
+        // UNICLASS_MATCHING_URL, read when the client is made, points it at another service.
+        private readonly string _apiBaseUrl = Environment.GetEnvironmentVariable("UNICLASS_MATCHING_URL") ?? "https://matching-service.example/api";
         
         // Toggle to enable/disable batch processing
         public bool BatchingEnabled { get; set; } = false; // Default to false for safety
