@@ -32,6 +32,20 @@ namespace RevitUniClassWizard.Tests
             return port;
         }
 
+        /// <summary>Runs the call with the environment variable set, and unsets it afterwards.</summary>
+        public static T WithVariable<T>(string name, string value, Func<T> call)
+        {
+            Environment.SetEnvironmentVariable(name, value);
+            try
+            {
+                return call();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable(name, null);
+            }
+        }
+
         public void Dispose() => _server.Dispose();
     }
 
@@ -50,15 +64,8 @@ namespace RevitUniClassWizard.Tests
         {
             var familyData = FamilyDataTests.GetFamilyData(FamilyDataTests.Door());
             var method = typeof(UniClassWizardCommand).GetMethod("GetUniClassMatches", BindingFlags.NonPublic | BindingFlags.Instance);
-            Environment.SetEnvironmentVariable("UNICLASS_CLASSIFIER_URL", baseUrl);
-            try
-            {
-                return ((Task<RevitMatchResponse>)method.Invoke(new UniClassWizardCommand(), new object[] { familyData })).GetAwaiter().GetResult();
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("UNICLASS_CLASSIFIER_URL", null);
-            }
+            return ServiceFixture.WithVariable("UNICLASS_CLASSIFIER_URL", baseUrl, () =>
+                ((Task<RevitMatchResponse>)method.Invoke(new UniClassWizardCommand(), new object[] { familyData })).GetAwaiter().GetResult());
         }
 
         [Fact]
@@ -91,16 +98,8 @@ namespace RevitUniClassWizard.Tests
 
         private static RevitMatchResponse GetMatches(string baseUrl, bool batching = false)
         {
-            Environment.SetEnvironmentVariable("UNICLASS_MATCHING_URL", baseUrl);
-            try
-            {
-                var client = new UniClassApiClient { BatchingEnabled = batching };
-                return client.GetMatchesForSingleElement(new Dictionary<string, string> { ["name"] = "Supply Duct", ["system"] = "Ventilation" });
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("UNICLASS_MATCHING_URL", null);
-            }
+            var client = ServiceFixture.WithVariable("UNICLASS_MATCHING_URL", baseUrl, () => new UniClassApiClient { BatchingEnabled = batching });
+            return client.GetMatchesForSingleElement(new Dictionary<string, string> { ["name"] = "Supply Duct", ["system"] = "Ventilation" });
         }
 
         [Fact]
