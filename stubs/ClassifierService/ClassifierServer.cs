@@ -19,13 +19,14 @@ namespace ClassifierService
         private static readonly HashSet<string> StopWords = new HashSet<string> { "and", "the", "for", "with", "other" };
         private readonly HttpListener _listener = new HttpListener();
         private readonly string _basePath;
-        private readonly List<string[]> _table;
+        private readonly List<(string[] row, List<string> titleWords)> _table;
 
         /// <summary>Serves POST {baseAddress}revit/revit-match and POST {baseAddress}match.</summary>
         public ClassifierServer(string baseAddress)
         {
             var tablePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "uniclass.tsv");
-            _table = File.ReadAllLines(tablePath).Skip(1).Select(line => line.Split('\t')).ToList();
+            _table = File.ReadAllLines(tablePath).Skip(1).Select(line => line.Split('\t'))
+                .Select(row => (row, Words(row[1]).ToList())).ToList();
             _basePath = new Uri(baseAddress).AbsolutePath;
             _listener.Prefixes.Add(baseAddress);
             _listener.Start();
@@ -91,7 +92,6 @@ namespace ClassifierService
             var values = request.Descendants().OfType<JValue>().Where(v => v.Type == JTokenType.String).Select(v => (string)v).ToList();
             var words = new HashSet<string>(values.SelectMany(Words));
             var classMatches = _table
-                .Select(row => new { row, titleWords = Words(row[1]).ToList() })
                 .Select(m => new { m.row, m.titleWords, hits = m.titleWords.Where(words.Contains).ToList() })
                 .Where(m => m.hits.Count > 0)
                 .GroupBy(m => m.row[0].Split('_')[0])
