@@ -76,7 +76,7 @@ namespace RevitUniClassWizard
                         // Ensure parameters exist if configured to create them
                         if (_parameterMapping.CreateIfMissing)
                         {
-                            EnsureParametersExist(_element.Document);
+                            EnsureParametersExist(_element.Document, TypeRadio.IsChecked == true);
                         }
 
                         // Add parameters based on selection (instance or type)
@@ -85,6 +85,11 @@ namespace RevitUniClassWizard
                             var elementType = _element.GetTypeId() != ElementId.InvalidElementId 
                                 ? _element.Document.GetElement(_element.GetTypeId()) as ElementType 
                                 : null;
+                            if (elementType == null)
+                            {
+                                LogWindow.Instance.Log("Could not get element type", LogLevel.Error);
+                                return;
+                            }
                             // When TypeRadio is checked, the values go to the type, so every
                             // element of that type shows them.
                             AddUniClassParametersToType(elementType, selectedMatch);
@@ -127,7 +132,7 @@ namespace RevitUniClassWizard
         /// This must run inside an open transaction, because adding parameter bindings modifies the
         /// document. Every caller starts its transaction before calling it.
         /// </summary>
-        private void EnsureParametersExist(Document doc)
+        private void EnsureParametersExist(Document doc, bool typeBinding = false)
         {
             // Create shared parameters file if it doesn't exist
             if (string.IsNullOrEmpty(doc.Application.SharedParametersFilename))
@@ -149,12 +154,12 @@ namespace RevitUniClassWizard
                 group = defFile.Groups.Create("UniClass");
             }
 
-            // Create parameter binding for the generic model category
-            var category = doc.Settings.Categories.get_Item(BuiltInCategory.OST_GenericModel);
+            // Create parameter binding for the selected element's category, on its type in type mode
+            var category = _element.Category;
             var catSet = doc.Application.Create.NewCategorySet();
             catSet.Insert(category);
               
-            var binding = doc.Application.Create.NewInstanceBinding(catSet);
+            ElementBinding binding = typeBinding ? (ElementBinding)doc.Application.Create.NewTypeBinding(catSet) : doc.Application.Create.NewInstanceBinding(catSet);
             var bindingMap = doc.ParameterBindings;
 
             // Create parameters
@@ -170,17 +175,16 @@ namespace RevitUniClassWizard
         /// </summary>
         private void CreateParameter(DefinitionGroup group, string name, Autodesk.Revit.DB.ForgeTypeId typeId, Binding binding, BindingMap bindingMap)
         {
-            // The definition is created and bound only when it is missing from the file group. A
-            // definition that is already in the file but not bound to this document is not bound
-            // here.
+            // The definition is created when it is missing from the file group, and bound to this
+            // document either way.
             var definition = group.Definitions.get_Item(name);
             if (definition == null)
             {
                 definition = group.Definitions.Create(new ExternalDefinitionCreationOptions(name, typeId));
-                // The return value of Insert is ignored, so a binding that is rejected, for
-                // example because the name is already bound, fails silently.
-                bindingMap.Insert(definition, binding, BuiltInParameterGroup.PG_DATA);
             }
+            // The return value of Insert is ignored, so a binding that is rejected, for example
+            // because the name is already bound, fails silently.
+            bindingMap.Insert(definition, binding, BuiltInParameterGroup.PG_DATA);
         }
 
         private void AddUniClassParameters(Element instance, Dictionary<string, object> match)
@@ -365,7 +369,7 @@ namespace RevitUniClassWizard
                     // Ensure parameters exist if configured to create them
                     if (_parameterMapping.CreateIfMissing)
                     {
-                        EnsureParametersExist(_element.Document);
+                        EnsureParametersExist(_element.Document, TypeRadio.IsChecked == true);
                     }
 
                     // Apply to instance or type
@@ -726,7 +730,7 @@ namespace RevitUniClassWizard
                     // Ensure parameters exist if configured to create them
                     if (_parameterMapping.CreateIfMissing)
                     {
-                        EnsureParametersExist(_element.Document);
+                        EnsureParametersExist(_element.Document, TypeRadio.IsChecked == true);
                     }
 
                     // Apply selected codes
@@ -975,7 +979,7 @@ namespace RevitUniClassWizard
                 {
                     // Invoke blocks the pool thread until the UI runs. If the window has closed,
                     // this still sets Content on the detached button.
-                    Application.Current.Dispatcher.Invoke(() =>
+                    button.Dispatcher.Invoke(() =>
                     {
                         button.Content = "Copy";
                     });

@@ -9,7 +9,6 @@ namespace Autodesk.Revit.DB
 {
     public enum StorageType { None, Integer, Double, String, ElementId }
     public enum BuiltInParameter { ELEM_TYPE_PARAM, ALL_MODEL_DESCRIPTION }
-    public enum BuiltInCategory { OST_GenericModel }
     public enum BuiltInParameterGroup { PG_DATA }
 
     public class ElementId
@@ -48,13 +47,18 @@ namespace Autodesk.Revit.DB
     public class Floor : Element { }
     public class Ceiling : Element { }
 
-    public class Definition { public string Name { get; set; } }
+    public class Definition
+    {
+        public string Name { get; set; }
+        public ForgeTypeId DataType { get; set; }
+        public ForgeTypeId GetDataType() => DataType;
+    }
 
     public class Parameter
     {
-        public Parameter(string name, StorageType storageType, object value = null)
+        public Parameter(string name, StorageType storageType, object value = null, ForgeTypeId dataType = null)
         {
-            Definition = new Definition { Name = name };
+            Definition = new Definition { Name = name, DataType = dataType };
             StorageType = storageType;
             Value = value;
         }
@@ -73,19 +77,10 @@ namespace Autodesk.Revit.DB
 
     public class Category { public string Name { get; set; } }
 
-    public class Categories
-    {
-        public Dictionary<BuiltInCategory, Category> Items { get; } = new Dictionary<BuiltInCategory, Category>();
-        public Category get_Item(BuiltInCategory id) => Items.TryGetValue(id, out var c) ? c : null;
-    }
-
-    public class Settings { public Categories Categories { get; } = new Categories(); }
-
     public class Document
     {
         public List<Element> Elements { get; } = new List<Element>();
         public ApplicationServices.Application Application { get; set; } = new ApplicationServices.Application();
-        public Settings Settings { get; } = new Settings();
         public BindingMap ParameterBindings { get; } = new BindingMap();
         public Element GetElement(ElementId id) => Elements.FirstOrDefault(e => e.Id == id);
     }
@@ -113,10 +108,15 @@ namespace Autodesk.Revit.DB
     {
         public ForgeTypeId(string typeId) { TypeId = typeId; }
         public string TypeId { get; }
+        public override bool Equals(object obj) => obj is ForgeTypeId other && other.TypeId == TypeId;
+        public override int GetHashCode() => TypeId.GetHashCode();
+        public static bool operator ==(ForgeTypeId a, ForgeTypeId b) => Equals(a, b);
+        public static bool operator !=(ForgeTypeId a, ForgeTypeId b) => !Equals(a, b);
     }
 
     public static class SpecTypeId
     {
+        public static ForgeTypeId Length { get; } = new ForgeTypeId("length");
         public static class String { public static ForgeTypeId Text { get; } = new ForgeTypeId("text"); }
     }
 
@@ -166,7 +166,9 @@ namespace Autodesk.Revit.DB
     }
 
     public abstract class Binding { }
-    public class InstanceBinding : Binding { public CategorySet Categories { get; set; } }
+    public abstract class ElementBinding : Binding { public CategorySet Categories { get; set; } }
+    public class InstanceBinding : ElementBinding { }
+    public class TypeBinding : ElementBinding { }
 
     public class BindingMap : Dictionary<Definition, Binding>
     {

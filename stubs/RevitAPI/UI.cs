@@ -55,6 +55,7 @@ namespace Autodesk.Revit.Creation
     {
         public CategorySet NewCategorySet() => new CategorySet();
         public InstanceBinding NewInstanceBinding(CategorySet categories) => new InstanceBinding { Categories = categories };
+        public TypeBinding NewTypeBinding(CategorySet categories) => new TypeBinding { Categories = categories };
     }
 }
 
