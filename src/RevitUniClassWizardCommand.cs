@@ -228,7 +228,9 @@ namespace RevitUniClassWizard
                 family_name = family.Name,
                 family_type = instance.Symbol.Name,
                 category = instance.Category?.Name,
-                description = parameters.ContainsKey("Description") ? parameters["Description"] : "",
+                // Description is normally a type parameter, so the symbol's value is used when the
+                // instance has none.
+                description = parameters.ContainsKey("Description") ? parameters["Description"] : GetParameterValue(instance.Symbol.LookupParameter("Description")),
                 parameters = parameters
             };
         }
@@ -242,7 +244,8 @@ namespace RevitUniClassWizard
                 switch (param.StorageType)
                 {
                     case StorageType.Double:
-                        // Convert feet to mm for length measurements
+                        // Convert feet to mm for length measurements; other values keep Revit's display text
+                        if (param.Definition.GetDataType() != SpecTypeId.Length) return param.AsValueString();
                         double value = param.AsDouble() * 304.8;
                         return $"{value:F0}mm";
                     case StorageType.String:
@@ -322,7 +325,7 @@ namespace RevitUniClassWizard
                     family_name = mepElement.Name,
                     family_type = mepElement.get_Parameter(BuiltInParameter.ELEM_TYPE_PARAM)?.AsValueString(),
                     category = mepElement.Category?.Name,
-                    description = mepElement.get_Parameter(BuiltInParameter.ALL_MODEL_DESCRIPTION)?.AsString(),
+                    description = (mepElement.get_Parameter(BuiltInParameter.ALL_MODEL_DESCRIPTION) ?? mepElement.Document.GetElement(mepElement.GetTypeId())?.get_Parameter(BuiltInParameter.ALL_MODEL_DESCRIPTION))?.AsString(),
                     parameters = ExtractElementParameters(element)
                 };
             }
@@ -333,7 +336,7 @@ namespace RevitUniClassWizard
                     family_name = element.Name,
                     family_type = element.get_Parameter(BuiltInParameter.ELEM_TYPE_PARAM)?.AsValueString(),
                     category = element.Category?.Name,
-                    description = element.get_Parameter(BuiltInParameter.ALL_MODEL_DESCRIPTION)?.AsString(),
+                    description = (element.get_Parameter(BuiltInParameter.ALL_MODEL_DESCRIPTION) ?? element.Document.GetElement(element.GetTypeId())?.get_Parameter(BuiltInParameter.ALL_MODEL_DESCRIPTION))?.AsString(),
                     parameters = ExtractElementParameters(element)
                 };
             }
