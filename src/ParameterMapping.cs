@@ -1,8 +1,4 @@
 using System.IO;
-using Autodesk.Revit.DB;
-using Autodesk.Revit.UI;
-using System.Windows;
-using System.Windows.Controls;
 
 namespace RevitUniClassWizard
 {

@@ -1,15 +1,4 @@
-using System.Net.Http;
-using Newtonsoft.Json;
-using Autodesk.Revit.UI;
-using Autodesk.Revit.DB;
-using System.Xaml;
-using System.Windows;
 using System.Collections.Generic;
-using Autodesk.Revit.Attributes;
-using Autodesk.Revit.UI.Selection;
-using Autodesk.Revit.DB.Structure;
-using System.Windows.Controls;
-using System.Windows.Markup;
 
 namespace RevitUniClassWizard
 {

@@ -6,20 +6,11 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using System.Linq;
 using Autodesk.Revit.Attributes;
-using System.Windows;
 using Newtonsoft.Json;
 using System.Collections.Generic;
-using System.Xml.Serialization;
 using System.Threading;
 using Parameter = Autodesk.Revit.DB.Parameter;
 using Element = Autodesk.Revit.DB.Element;
-using System.IO;
-using System.ComponentModel;
-using System.Runtime.InteropServices;
-using System.Windows.Controls;
-using System.Security.Cryptography;
-using System.Windows.Shell;
-using System.Net.Http.Headers;
 
 namespace RevitUniClassWizard
 {
