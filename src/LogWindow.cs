@@ -27,7 +27,6 @@ namespace RevitUniClassWizard
             }
         }
         
-        // Simplified Log method - no UI
         public void Log(string message, LogLevel level = LogLevel.Info)
         {
             // No operation, UI logging disabled

@@ -173,7 +173,7 @@ namespace RevitUniClassWizard
         /// Only string definitions are passed in, so the values written later fit the String
         /// storage check.
         /// </summary>
-        private void CreateParameter(DefinitionGroup group, string name, Autodesk.Revit.DB.ForgeTypeId typeId, Binding binding, BindingMap bindingMap)
+        private void CreateParameter(DefinitionGroup group, string name, ForgeTypeId typeId, Binding binding, BindingMap bindingMap)
         {
             // The definition is created when it is missing from the file group, and bound to this
             // document either way.
@@ -346,7 +346,7 @@ namespace RevitUniClassWizard
                 var match = button.Tag as Dictionary<string, object>;
                 if (match == null) return;
 
-                // Modern WPF ListView traversal
+                // The button sits in its cell's ContentPresenter, inside the row's ListViewItem
                 var contentPresenter = VisualTreeHelper.GetParent(button) as ContentPresenter;
                 if (contentPresenter == null) return;
 
@@ -747,7 +747,7 @@ namespace RevitUniClassWizard
                         {
                             // The type is looked up again on each pass, and the result is the same
                             // each time. It is null when the element has no type. The same lookup
-                            // is at 421.
+                            // is in ApplyButton_Click and ApplyRowButton_Click.
                             var elementType = _element.GetTypeId() != ElementId.InvalidElementId 
                                 ? _element.Document.GetElement(_element.GetTypeId()) as ElementType 
                                 : null;

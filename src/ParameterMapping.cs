@@ -14,7 +14,7 @@ namespace RevitUniClassWizard
         public string UniClassSystem { get; set; } = "UniClass System";
         
         /// <summary>
-        /// Only stored in the configuration file; nothing shown reads it.
+        /// Read by the match window before each apply; false leaves missing parameters uncreated.
         /// </summary>
         public bool CreateIfMissing { get; set; } = true;  // Create parameters if they don't exist
         
